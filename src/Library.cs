@@ -358,7 +358,7 @@ namespace HostPing
     {
         bool verbose = false;
 
-        int result = -1;
+        int result = 0;
         bool disableHeader = false;
 
         string hostName = null;
