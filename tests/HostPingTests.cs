@@ -108,10 +108,10 @@ namespace HostPing.Tests
             for (int run = 1; run <= 2; run++)
             {
                 StringBuilder output = new StringBuilder();
-                Process process = Start(output, "timeout", "--preserve-status", "-s", "INT", "60", "dotnet", Program, "127.0.0.1", "250", "1000", "-l", log);
+                Process process = Start(output, out Task reading, "timeout", "--preserve-status", "-s", "INT", "60", "dotnet", Program, "127.0.0.1", "250", "1000", "-l", log);
                 WaitFor(() => Lines(log).Count(line => line.StartsWith("Up    ,")) == run);
 
-                Assert.Equal(0, Stop(process));
+                Assert.Equal(0, Stop(process, reading));
                 string text = output.ToString();
                 Assert.Contains("Host [127.0.0.1]   Up time:  0.00:00:0", text);
                 Assert.Contains("result:Success", text);
@@ -135,20 +135,20 @@ namespace HostPing.Tests
 
             // unshare -n gives a network namespace of its own whose loopback starts down.
             StringBuilder output = new StringBuilder();
-            Process process = Start(output, "unshare", "-n", "timeout", "--preserve-status", "-s", "INT", "60", "dotnet", Program, "127.0.0.1", "250", "3000", "-l", log, "-e", action);
-            WaitFor(() => Lines(log).Length == 2 && Lines(log)[1].StartsWith("Down  ,"));
+            Process process = Start(output, out Task reading, "unshare", "-n", "timeout", "--preserve-status", "-s", "INT", "60", "dotnet", Program, "127.0.0.1", "250", "3000", "-l", log, "-e", action);
+            WaitFor(() => Lines(log) is [_, var down] && down.StartsWith("Down  ,"));
 
             Loopback(process, "up");
-            WaitFor(() => Lines(log).Length == 3 && Lines(log)[2].StartsWith("Up    ,"));
+            WaitFor(() => Lines(log) is [_, _, var up] && up.StartsWith("Up    ,"));
 
             // Down for a single sample, far shorter than the 3000 ms threshold.
             int seen = Text(output).Length;
             Loopback(process, "down");
             WaitFor(() => Text(output).IndexOf("Down time:", seen) >= 0);
             Loopback(process, "up");
-            WaitFor(() => Lines(log).Length == 3 && Lines(log)[2].EndsWith(", 1"));
+            WaitFor(() => Lines(log) is [_, _, var up] && up.EndsWith(", 1"));
 
-            Assert.Equal(0, Stop(process));
+            Assert.Equal(0, Stop(process, reading));
             string[] lines = Lines(log);
             Assert.Equal(Header, lines[0]);
             Assert.StartsWith("Down  ,", lines[1]);
@@ -161,14 +161,14 @@ namespace HostPing.Tests
             Assert.Matches(@"^127\.0\.0\.1 Up Down 0\.00:00:\d\d [\d-]+ [\d:]+Z [\d-]+ [\d:]+Z 0$", calls[0]);
         }
 
-        static Process Start(StringBuilder output, params string[] command)
+        static Process Start(StringBuilder output, out Task reading, params string[] command)
         {
             ProcessStartInfo startInfo = new ProcessStartInfo(command[0]) { RedirectStandardOutput = true };
             foreach (string argument in command.Skip(1))
                 startInfo.ArgumentList.Add(argument);
 
             Process process = Process.Start(startInfo);
-            Task.Run(() =>
+            reading = Task.Run(() =>
             {
                 int c;
                 while ((c = process.StandardOutput.Read()) != -1)
@@ -178,13 +178,14 @@ namespace HostPing.Tests
         }
 
         /// <summary>
-        /// Sends SIGINT, as Ctrl+C does; timeout hands it on to host-ping and returns its exit code.
+        /// Sends SIGINT, as Ctrl+C does; timeout hands it on to host-ping and returns its exit code
+        /// once all of its output has been read.
         /// </summary>
-        static int Stop(Process process)
+        static int Stop(Process process, Task reading)
         {
             Process.Start("kill", "-INT " + process.Id).WaitForExit();
             Assert.True(process.WaitForExit(10000));
-            process.WaitForExit();
+            Assert.True(reading.Wait(10000));
             return process.ExitCode;
         }
 
