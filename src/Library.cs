@@ -331,7 +331,7 @@ namespace HostPing
 
         static PingReply PingHost(string hostName, int pingTimeout)
         {
-            Ping pingSender = new Ping();
+            using Ping pingSender = new Ping();
 
             // Create a buffer of 32 bytes of data to be transmitted.
             byte[] data = Encoding.ASCII.GetBytes("aaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaa");
@@ -544,6 +544,11 @@ namespace HostPing
             {
                 process.Start();
             }
+            // Both redirected streams are read and dropped, so output that fills a pipe cannot
+            // block the process before it exits. WaitForExit still waits for the process alone,
+            // not for a background child that keeps the pipes open.
+            process.StandardOutput.BaseStream.CopyToAsync(Stream.Null);
+            process.StandardError.BaseStream.CopyToAsync(Stream.Null);
             process.WaitForExit();
 
             int exitCode = process.ExitCode;

@@ -130,7 +130,8 @@ namespace HostPing.Tests
             string log = Path.Combine(folder, "change.log");
             string received = Path.Combine(folder, "received.txt");
             string action = Path.Combine(folder, "action.sh");
-            File.WriteAllText(action, "#!/bin/sh\necho \"$@\" >> " + received + "\n");
+            // The action also writes more than a pipe holds to stdout and stderr.
+            File.WriteAllText(action, "#!/bin/sh\necho \"$@\" >> " + received + "\nseq 30000\nseq 30000 >&2\n");
             Process.Start("chmod", "+x " + action).WaitForExit();
 
             // unshare -n gives a network namespace of its own whose loopback starts down.
