@@ -232,8 +232,6 @@ namespace HostPing
             }
             catch (Exception exception)
             {
-                AssemblyName nameOfExecutingAssembly = Assembly.GetExecutingAssembly().GetName();
-
                 Console.WriteLine(exception.Message);
             }
         }
