@@ -126,7 +126,7 @@ namespace HostPing
                             timeBegin = timeEnd = DateTime.Now;
 
                             int statusDrops = 0;
-                            int statusXCount = 0;
+                            int pendingDrops = 0;
 
                             pingStatusOld = pingStatus = LinkStatus.Unknown;
 
@@ -191,18 +191,18 @@ namespace HostPing
                                         timeBegin = timeEnd;
                                         timeEnd = DateTime.Now;
 
-                                        statusDrops = statusXCount = 0;
+                                        statusDrops = pendingDrops = 0;
                                     }
                                     else
-                                        statusXCount = 1;
+                                        pendingDrops = 1;
                                 }
                                 else
                                 {
                                     timeEnd = DateTime.Now;
                                     // A pending flip becomes a drop only when a matching sample
                                     // confirms the status returned.
-                                    statusDrops += statusXCount;
-                                    statusXCount = 0;
+                                    statusDrops += pendingDrops;
+                                    pendingDrops = 0;
 
                                     durationText = TimeSpanText(DateTime.Now - timeBegin);
                                 }
